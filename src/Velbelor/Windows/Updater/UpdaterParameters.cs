@@ -4,7 +4,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Velbelor.Windows.Updater.Annotations;
+using JetBrains.Annotations;
 
 namespace Velbelor.Windows.Updater
 {
