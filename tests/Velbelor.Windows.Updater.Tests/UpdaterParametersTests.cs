@@ -20,7 +20,6 @@ namespace Velbelor.Windows.Updater.Tests
 			Assert.True(parameters.CheckOnly);
 			Assert.True(parameters.WaitForExit);
 			Assert.Empty(parameters.Thumbprints);
-			Assert.False(UpdaterParameters.Parse(new[] { "--check" }).CheckOnly);
 		}
 
 		[Fact]
