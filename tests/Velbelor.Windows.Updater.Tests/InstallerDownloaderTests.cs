@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -40,7 +41,11 @@ namespace Velbelor.Windows.Updater.Tests
 
 			File.Delete(installer);
 			Assert.False(await InstallerDownloader.GetAsync(Version, missing));
-			Assert.False(await InstallerDownloader.GetAsync(Version, "not a url"));
+			using (var handle = new EventWaitHandle(true, EventResetMode.AutoReset, "Velbelor.Windows.Logic.Updater.SingleEventHandler"))
+			{
+				Assert.False(await InstallerDownloader.GetAsync(Version, "not a url"));
+				Assert.True(handle.WaitOne(0));
+			}
 		}
 
 		private static void QuirkInstallerPath(string installerPath)

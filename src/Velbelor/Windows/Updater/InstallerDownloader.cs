@@ -27,43 +27,48 @@ namespace Velbelor.Windows.Updater
 			{
 				eventWaitHandle.WaitOne();
 
-				string updaterFolder = GetUpdaterFolder();
-				Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder is '{1}'.", nameof(GetAsync), updaterFolder);
-				if (!Directory.Exists(updaterFolder))
-				{
-					Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder does not exist, going to create it.",
-					            nameof(GetAsync));
-					Directory.CreateDirectory(updaterFolder);
-				}
-
-				Uri uri;
 				try
 				{
-					uri = new Uri(downloadUrl);
+					string updaterFolder = GetUpdaterFolder();
+					Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder is '{1}'.", nameof(GetAsync), updaterFolder);
+					if (!Directory.Exists(updaterFolder))
+					{
+						Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder does not exist, going to create it.",
+						            nameof(GetAsync));
+						Directory.CreateDirectory(updaterFolder);
+					}
+
+					Uri uri;
+					try
+					{
+						uri = new Uri(downloadUrl);
+					}
+					catch (Exception exception)
+					{
+						Logger.Error(exception, CultureInfo.InvariantCulture, "{0}: Failed to parse download url '{1}'.", nameof(GetAsync), downloadUrl);
+						return false;
+					}
+
+					string installerPath = GetInstallerPath(newVersion);
+
+					Logger.Info(CultureInfo.InvariantCulture, "{0}: Going to download installer file from '{1}' to '{2}'.", nameof(GetAsync), downloadUrl, installerPath);
+					bool result = await DownloadInstallerFile(installerPath, uri);
+
+					if (result)
+					{
+						Logger.Info(CultureInfo.InvariantCulture, "{0}: Update file downloaded successfully.", nameof(GetAsync));
+					}
+					else
+					{
+						Logger.Info(CultureInfo.InvariantCulture, "{0}: Failed to download update file.", nameof(GetAsync));
+					}
+
+					return result;
 				}
-				catch (Exception exception)
+				finally
 				{
-					Logger.Error(exception, CultureInfo.InvariantCulture, "{0}: Failed to parse download url '{1}'.", nameof(GetAsync), downloadUrl);
-					return false;
+					eventWaitHandle.Set();
 				}
-
-				string installerPath = GetInstallerPath(newVersion);
-
-				Logger.Info(CultureInfo.InvariantCulture, "{0}: Going to download installer file from '{1}' to '{2}'.", nameof(GetAsync), downloadUrl, installerPath);
-				bool result = await DownloadInstallerFile(installerPath, uri);
-
-				if (result)
-				{
-					Logger.Info(CultureInfo.InvariantCulture, "{0}: Update file downloaded successfully.", nameof(GetAsync));
-				}
-				else
-				{
-					Logger.Info(CultureInfo.InvariantCulture, "{0}: Failed to download update file.", nameof(GetAsync));
-				}
-
-				eventWaitHandle.Set();
-
-				return result;
 			}
 		}
 
