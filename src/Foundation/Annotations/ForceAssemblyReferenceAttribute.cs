@@ -10,7 +10,6 @@ namespace Foundation.Annotations
 		public ForceAssemblyReferenceAttribute([NotNull] Type forcedType)
 		{
 			ForcedType = forcedType;
-			new Action<Type>(_ => { })(ForcedType);
 		}
 
 		[NotNull]
