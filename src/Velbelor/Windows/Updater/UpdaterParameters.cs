@@ -87,12 +87,10 @@ namespace Velbelor.Windows.Updater
                 }
             }
 
-            var result = new UpdaterParameters(
+            return new UpdaterParameters(
                 checkOnly: checkOnly,
                 waitForExit: waitForExit,
                 thumbprints: thumbprints);
-
-            return result;
         }
 
         private static IImmutableSet<String> GetThumbprints(IEnumerable<String> thumbprints)
